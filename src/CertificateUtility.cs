@@ -503,7 +503,7 @@ namespace Torritix.SupportAssist.Client.SecurityHelper
                 while (extensionEnumerator.MoveNext())
                 {
                     X509Extension extension = extensionEnumerator.Current;
-                    if (extension != null && extension.Oid != null && extension.Oid.FriendlyName != null && extension.Oid.FriendlyName.Equals("CRL Distribution Points", StringComparison.InvariantCultureIgnoreCase))
+                    if (extension != null && extension.Oid != null && extension.Oid.Value == "2.5.29.31")
                     {
                         // Matching extension found
                         isCDPExtensionExist = true;
