@@ -358,7 +358,7 @@ namespace Torritix.SupportAssist.Client.SecurityHelper
             bool isValidCN = false;
             if (!string.IsNullOrEmpty(commonName))
             {
-                isValidCN = requiredCoomonName.Any(x => commonName.EndsWith(x, StringComparison.InvariantCultureIgnoreCase));
+                isValidCN = requiredCoomonName.Any(x => ValidateCnName.IsAllowedName(commonName, x));
             }
 
             if (!isValidCN)
@@ -478,9 +478,11 @@ namespace Torritix.SupportAssist.Client.SecurityHelper
                     return false;
                 }
 
-                X509Chain chain = new X509Chain();
-                chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-                isValidChain = chain.Build(certificate);
+                using (X509Chain chain = new X509Chain())
+                {
+                    chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+                    isValidChain = chain.Build(certificate);
+                }
             }
             catch (Exception)
             {

@@ -20,7 +20,12 @@ namespace Torritix.SupportAssist.Client.SecurityHelper
             if (commonNameList == null)
                 throw new ArgumentNullException(nameof(commonNameList));
 
-            string subject = new X509Certificate2(certificate).SubjectName.Format(true) ?? string.Empty;
+            string subject;
+            using (X509Certificate2 certificate2 = new X509Certificate2(certificate))
+            {
+                subject = certificate2.SubjectName.Format(true) ?? string.Empty;
+            }
+
             string[] parts = subject.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (string part in parts)
             {
@@ -34,12 +39,24 @@ namespace Torritix.SupportAssist.Client.SecurityHelper
 
                 foreach (string allowedName in commonNameList)
                 {
-                    if (!string.IsNullOrWhiteSpace(allowedName) && commonName.EndsWith(allowedName, StringComparison.InvariantCultureIgnoreCase))
+                    if (!string.IsNullOrWhiteSpace(allowedName) && IsAllowedName(commonName, allowedName))
                         return true;
                 }
             }
 
             return false;
+        }
+
+        /// <summary>
+        /// Checks whether the common name is the allowed name, or ends with it where a label starts; an allowed name that starts with a dot matches as a domain suffix.
+        /// </summary>
+        /// <param name="commonName">The common name in the certificate.</param>
+        /// <param name="allowedName">The allowed subject common name.</param>
+        /// <returns>True if the common name matches the allowed name, otherwise false.</returns>
+        internal static bool IsAllowedName(string commonName, string allowedName)
+        {
+            return commonName.Equals(allowedName, StringComparison.InvariantCultureIgnoreCase)
+                || commonName.EndsWith(allowedName.StartsWith(".") ? allowedName : "." + allowedName, StringComparison.InvariantCultureIgnoreCase);
         }
     }
 }

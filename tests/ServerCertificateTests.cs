@@ -51,12 +51,14 @@ namespace Torritix.SupportAssist.Client.SecurityHelper.Tests
         }
 
         /// <summary>
-        /// A subject list passed in replaces the default one, and a CN that it lacks is refused.
+        /// A subject list passed in replaces the default one, and a CN that it lacks, or that ends with a name of it only inside a label, is refused.
         /// </summary>
         [Fact]
         public void CommonNameOutsideGivenListIsRefused()
         {
             Assert.False(utility.ValidateUrlCertificate(certificates.WithoutCdp, SslPolicyErrors.None, new List<string> { ".elsewhere.example" }));
+            Assert.False(utility.ValidateUrlCertificate(certificates.WithoutCdp, SslPolicyErrors.None, new List<string> { "i.torritix.example" }));
+            Assert.True(utility.ValidateUrlCertificate(certificates.WithoutCdp, SslPolicyErrors.None, new List<string> { "torritix.example" }));
         }
 
         /// <summary>
