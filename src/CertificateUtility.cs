@@ -352,20 +352,20 @@ namespace Torritix.SupportAssist.Client.SecurityHelper
         public bool ValidateUrlCertificate(X509Certificate certificate, SslPolicyErrors sslPolicyErrors, List<string> requiredCertificateSubjectList = null)
         {
             bool isValidCertificateChain = CheckValidChain(certificate as X509Certificate2);
-            List<string> requiredCoomonName = requiredCertificateSubjectList ?? (IsProdEnvironment ? CnProductionList : CnNonProductionList);
+            List<string> requiredCommonName = requiredCertificateSubjectList ?? (IsProdEnvironment ? CnProductionList : CnNonProductionList);
             string commonName = (certificate as X509Certificate2).GetNameInfo(X509NameType.SimpleName, false);
 
             bool isValidCN = false;
             if (!string.IsNullOrEmpty(commonName))
             {
-                isValidCN = requiredCoomonName.Any(x => ValidateCnName.IsAllowedName(commonName, x));
+                isValidCN = requiredCommonName.Any(x => ValidateCnName.IsAllowedName(commonName, x));
             }
 
             if (!isValidCN)
             {
                 // If the certificate is not signed using a trusted CA then we just have to check the subject contents.
                 ValidateCnName cnValidator = new ValidateCnName();
-                isValidCN = cnValidator.ValidateSubject(certificate, requiredCoomonName);
+                isValidCN = cnValidator.ValidateSubject(certificate, requiredCommonName);
             }
 
             return isValidCertificateChain && sslPolicyErrors == SslPolicyErrors.None && isValidCN;
